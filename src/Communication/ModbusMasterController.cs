@@ -3,6 +3,7 @@ using ModbusTool.Models;
 using NModbus;
 using NModbus.Extensions.Enron;
 using NModbus.Serial;
+using System.IO;
 using System.IO.Ports;
 using System.Net;
 

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using JetBrains.Annotations;
 using ModbusTool.Properties;
 
 namespace ModbusTool.ViewModels
