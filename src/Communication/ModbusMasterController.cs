@@ -440,8 +440,9 @@ namespace ModbusTool.Communication
                         // Update buffer
                         UpdateCoils(ref mCoils, coils, ushort.Parse(block.StartAddress));
 
-                        // Set to datablock
-                        mDataItems.SetCoilData(ushort.Parse(block.StartAddress), mCoils);
+                        // Set to datablock. mCoils holds each coil at its own address, so it starts
+                        // at address 0.
+                        mDataItems.SetCoilData(0, mCoils);
 
                         break;
                     case "2":
@@ -465,8 +466,9 @@ namespace ModbusTool.Communication
                         // Update buffer
                         UpdateCoils(ref mCoils, inputs, ushort.Parse(block.StartAddress));
 
-                        // Set to datablock
-                        mDataItems.SetCoilData(ushort.Parse(block.StartAddress), mCoils);
+                        // Set to datablock. mCoils holds each coil at its own address, so it starts
+                        // at address 0.
+                        mDataItems.SetCoilData(0, mCoils);
                         break;
                     case "3":
                     case "03":

@@ -302,12 +302,13 @@ namespace ModbusTool.Models
 				{
 					byte[] bytes = BitConverter.GetBytes(Convert.ToInt16(Value));
 
-					// As in SetData, all three swapped orders reverse the same two bytes.
+					// As in SetData, 3412 keeps the two bytes as 1234 does, and 4321 and 2143
+					// reverse them.
 					switch (mValueByteOrder)
 					{
 						case 1234: break;
 						case 4321: Array.Reverse(bytes, 0, 2); break;
-						case 3412: Array.Reverse(bytes, 0, 2); break;
+						case 3412: break;
 						case 2143: Array.Reverse(bytes, 0, 2); break;
 					}
 					return bytes;
@@ -331,7 +332,6 @@ namespace ModbusTool.Models
 						{
 							bytes.ByteOrder2143();
 							bytes.ByteOrder2143(4);
-							Value = BitConverter.ToDouble(bytes, 0);
 							break;
 						}
 					}

@@ -65,7 +65,7 @@ namespace ModbusTool.Models
                 if (mLineCount > mMaxLines)
                 {
                     var tr = new TextRange(mTextBox.Document.ContentStart, mTextBox.Document.ContentEnd);
-                    tr.Text.Remove(0, tr.Text.IndexOf('\n'));
+                    tr.Text = tr.Text.Remove(0, tr.Text.IndexOf('\n') + 1);
                     mLineCount--;
                 }
             }

@@ -362,9 +362,12 @@ namespace ModbusTool.ViewModels
         // Apply new connection builder.
         public void Apply(ConnectionBuilderViewModel connectionBuilder)
         {            
-            // Only the other builder's ConnectionString is read. Parsing it must come before
-            // BuildSettings so that the flag and the string reflect the new settings.
+            // The other builder's ConnectionString, then the mode and byte order, which the string
+            // does not hold. Parsing it must come before BuildSettings so that the flag and the
+            // string reflect the new settings.
             Connection.ApplyConnectionString(connectionBuilder.ConnectionString);
+            SelectedMode = connectionBuilder.SelectedMode;
+            SelectedByteOrder = connectionBuilder.SelectedByteOrder;
             BuildSettings();
         }
 
@@ -380,9 +383,16 @@ namespace ModbusTool.ViewModels
         // Clone the current object.
         public object Clone()
         {
-            // Copies fields only. The clone shares this instance's Connection, so edits made
-            // through the clone change the same object.
-            return this.MemberwiseClone();
+            // The clone gets a Connection of its own, so edits made through it leave this
+            // instance's Connection alone until Apply.
+            var clone = (ConnectionBuilderViewModel)this.MemberwiseClone();
+            clone.Connection = new Connection
+            {
+                ConnectionType = Connection.ConnectionType, TcpHostAddress = Connection.TcpHostAddress, TcpPort = Connection.TcpPort,
+                Mode = Connection.Mode, Commport = Connection.Commport, Parity = Connection.Parity, StopBit = Connection.StopBit,
+                BaudRate = Connection.BaudRate, ByteSize = Connection.ByteSize, ByteOrder = Connection.ByteOrder
+            };
+            return clone;
         }
     }
 }

@@ -19,8 +19,8 @@ namespace ModbusTool.Views
         {
             InitializeComponent();
 
-            // The window edits a clone. MemberwiseClone is shallow, so the clone shares the same
-            // Connection object with connectionBuilder.
+            // The window edits a clone with a Connection of its own, so Cancel leaves
+            // connectionBuilder unchanged.
             DataContext = connectionBuilder.Clone();
             mOrgBuilderViewModel = connectionBuilder;
         }
