@@ -29,6 +29,21 @@ namespace ModbusTool.Tests
 
         public static StandIn PortPair(string a, string b) => new("socat", $"pty,raw,echo=0,link={a} pty,raw,echo=0,link={b}");
 
+        /// <summary>True once the process holds the file behind path open.</summary>
+        public bool HasOpen(string path)
+        {
+            try
+            {
+                var target = File.ResolveLinkTarget(path, true)?.FullName;
+                return Directory.GetFiles($"/proc/{mProcess.Id}/fd").Any(fd => File.ResolveLinkTarget(fd, false)?.FullName == target);
+            }
+            catch (IOException)
+            {
+                // A descriptor closed while it was read.
+                return false;
+            }
+        }
+
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
