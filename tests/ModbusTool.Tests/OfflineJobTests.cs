@@ -171,10 +171,7 @@ namespace ModbusTool.Tests
             var marker = Guid.NewGuid().ToString();
             Log.WriteDebug(marker);
             Log.WriteRawTxData(Enumerable.Range(1, 17).Select(b => (byte)b).ToArray());
-            NLog.LogManager.Flush();
-
-            using var stream = new FileStream(Path.Combine(AppContext.BaseDirectory, "file.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            var text = new StreamReader(stream).ReadToEnd();
+            var text = StandIn.LogFile();
             Assert.Contains(" " + marker + Environment.NewLine, text);
             Assert.Contains(" Tx 01 02 03 04 05 06 07 08  09 0A 0B 0C 0D 0E 0F 10  " + Environment.NewLine + "\t\t\t\t\t\t\t\t11 " + Environment.NewLine, text);
         }

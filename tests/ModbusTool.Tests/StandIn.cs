@@ -44,6 +44,14 @@ namespace ModbusTool.Tests
             }
         }
 
+        /// <summary>What the log has written to file.txt beside the executable.</summary>
+        public static string LogFile()
+        {
+            NLog.LogManager.Flush();
+            using var stream = new FileStream(Path.Combine(AppContext.BaseDirectory, "file.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            return new StreamReader(stream).ReadToEnd();
+        }
+
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

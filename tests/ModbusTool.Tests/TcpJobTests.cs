@@ -51,16 +51,21 @@ namespace ModbusTool.Tests
         private static object?[] Values(DataItemList items) => items.Where(i => i.IsNativeValue).Select(i => i.Value).ToArray();
 
         [Fact]
-        public void ConnectAndDisconnect()
+        public void ConnectReadAndDisconnectWithFramesLogged()
         {
             var (manager, _) = StandIn.Master(mDevice.Connection, "03", "0", "1");
             var states = new List<EConnectionState>();
             manager.ConnectionStateChanged += (_, _) => states.Add(manager.ConnectionState);
             manager.Start();
-            StandIn.WaitFor(() => manager.ConnectionState == EConnectionState.Connected);
+            StandIn.WaitFor(() => manager.RxCount >= 1);
             manager.Stop();
             Assert.Equal(EConnectionState.Disconnected, manager.ConnectionState);
             Assert.Equal(new[] { EConnectionState.Connecting, EConnectionState.Connected, EConnectionState.Disconnected }, states.Distinct());
+
+            // Each frame is logged through NModbusLogger: the first request and its answer.
+            var log = StandIn.LogFile();
+            Assert.Contains(" TX: 00 01 00 00 00 06 01 03 00 00 00 01" + Environment.NewLine, log);
+            Assert.Contains(" RX: 00 01 00 00 00 05 01 03 02 03 E8" + Environment.NewLine, log);
         }
 
         [Fact]
