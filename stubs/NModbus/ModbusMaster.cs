@@ -5,7 +5,7 @@ using System.Net.Sockets;
 
 namespace NModbus
 {
-    public enum LoggingLevel { Trace, Debug, Information, Warning, Error, Critical }
+    public enum LoggingLevel { Trace }
 
     public interface IModbusLogger
     {
@@ -47,11 +47,9 @@ namespace NModbus
         public SlaveException(byte functionCode, byte slaveExceptionCode)
             : base($"Function {functionCode} answered with exception code {slaveExceptionCode}")
         {
-            FunctionCode = functionCode;
             SlaveExceptionCode = slaveExceptionCode;
         }
 
-        public byte FunctionCode { get; }
         public byte SlaveExceptionCode { get; }
     }
 
