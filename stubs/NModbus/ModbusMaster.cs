@@ -55,17 +55,15 @@ namespace NModbus
 
     public class ModbusFactory
     {
-        private readonly IModbusLogger? mLogger;
-
         public ModbusFactory(object? functionServices = null, bool isLoggingEnabled = false, IModbusLogger? logger = null)
         {
-            mLogger = isLoggingEnabled ? logger : null;
+            Logger = isLoggingEnabled ? logger : null;
         }
 
-        internal IModbusLogger? Logger => mLogger;
+        internal IModbusLogger? Logger { get; }
 
         /// <summary>A Modbus TCP master on the stream of a connected client.</summary>
-        public IModbusMaster CreateMaster(TcpClient client) => new ModbusTcpMaster(client.GetStream(), mLogger);
+        public IModbusMaster CreateMaster(TcpClient client) => new ModbusTcpMaster(client.GetStream(), Logger);
     }
 
     /// <summary>

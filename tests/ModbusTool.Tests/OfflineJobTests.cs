@@ -35,10 +35,7 @@ namespace ModbusTool.Tests
             }
         }
     }
-}
 
-namespace ModbusTool.Tests
-{
     /// <summary>The settings file is one per machine: these tests share it and erase it after.</summary>
     [CollectionDefinition("Settings")]
     public class SettingsCollection : ICollectionFixture<SettingsCollection>, IDisposable

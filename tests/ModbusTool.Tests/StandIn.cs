@@ -14,8 +14,6 @@ namespace ModbusTool.Tests
         private StandIn(string file, string arguments)
         {
             mProcess = Process.Start(new ProcessStartInfo(file, arguments) { RedirectStandardError = true, RedirectStandardOutput = true })!;
-            mProcess.ErrorDataReceived += (_, _) => { };
-            mProcess.OutputDataReceived += (_, _) => { };
             mProcess.BeginErrorReadLine();
             mProcess.BeginOutputReadLine();
         }
