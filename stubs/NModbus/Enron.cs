@@ -1,5 +1,6 @@
 // Stands in for the Enron extensions of the NModbus package, which is not served here: each 32-bit
-// value spans two consecutive 16-bit registers, high word first.
+// value spans two consecutive 16-bit registers, the first of them
+// holding the low word.
 namespace NModbus.Extensions.Enron
 {
     public static class EnronModbus
@@ -14,9 +15,9 @@ namespace NModbus.Extensions.Enron
             master.WriteMultipleRegisters32(slaveAddress, registerAddress, new[] { value });
 
         public static void WriteMultipleRegisters32(this IModbusMaster master, byte slaveAddress, ushort startAddress, uint[] data) =>
-            master.WriteMultipleRegisters(slaveAddress, startAddress, data.SelectMany(v => new[] { (ushort)(v >> 16), (ushort)v }).ToArray());
+            master.WriteMultipleRegisters(slaveAddress, startAddress, data.SelectMany(v => new[] { (ushort)v, (ushort)(v >> 16) }).ToArray());
 
         private static uint[] Join(ushort[] registers) =>
-            Enumerable.Range(0, registers.Length / 2).Select(i => (uint)registers[2 * i] << 16 | registers[2 * i + 1]).ToArray();
+            Enumerable.Range(0, registers.Length / 2).Select(i => (uint)registers[2 * i + 1] << 16 | registers[2 * i]).ToArray();
     }
 }

@@ -37,9 +37,9 @@ namespace ModbusTool.Tests
         /// answer are set before the second, and a write block sends its values twice.
         /// </summary>
         private DataItemList Run(string function, string start, string length, byte registerSize = 16, EDataType dataType = EDataType.Short,
-            int byteOrder = 4321, Action<DataItemList>? edit = null)
+            Action<DataItemList>? edit = null)
         {
-            var (manager, items) = StandIn.Master(mDevice.Connection, function, start, length, registerSize, dataType, byteOrder);
+            var (manager, items) = StandIn.Master(mDevice.Connection, function, start, length, registerSize, dataType);
             edit?.Invoke(items);
             manager.Start();
             StandIn.WaitFor(() => manager.RxCount >= 2 || manager.ErrCount > 0);
@@ -78,12 +78,13 @@ namespace ModbusTool.Tests
 
         [Theory]
         // The device holds holding register i as 1000 + i and input register i as 2000 + i.
-        [InlineData("03", 16, EDataType.Short, 4321, 2, 1002)]
-        [InlineData("04", 16, EDataType.Integer, 4321, 4, 2004)]
-        [InlineData("03", 16, EDataType.Double, 4321, 0, 1000)]
-        [InlineData("03", 32, EDataType.Integer, 2143, 6, 1006)]
-        [InlineData("04", 32, EDataType.Float, 2143, 0, 2000)]
-        public void ReadRegisters(string function, byte registerSize, EDataType dataType, int byteOrder, int start, int firstRegister)
+        [InlineData("03", 16, EDataType.Short, 2, 1002)]
+        [InlineData("04", 16, EDataType.Integer, 4, 2004)]
+        [InlineData("03", 16, EDataType.Double, 0, 1000)]
+        // A 32-bit value shows the same as the 16-bit read of the same two registers.
+        [InlineData("03", 32, EDataType.Integer, 6, 1006)]
+        [InlineData("04", 32, EDataType.Float, 0, 2000)]
+        public void ReadRegisters(string function, byte registerSize, EDataType dataType, int start, int firstRegister)
         {
             var words = Enumerable.Range(firstRegister, 4).Select(w => (long)w).ToArray();
             object expected = dataType switch
@@ -93,7 +94,7 @@ namespace ModbusTool.Tests
                 EDataType.Float => BitConverter.Int32BitsToSingle((int)(words[0] << 16 | words[1])),
                 _ => BitConverter.Int64BitsToDouble(words[0] << 48 | words[1] << 32 | words[2] << 16 | words[3]),
             };
-            var items = Run(function, start.ToString(), registerSize == 16 ? "4" : "2", registerSize, dataType, byteOrder);
+            var items = Run(function, start.ToString(), registerSize == 16 ? "4" : "2", registerSize, dataType);
             Assert.Equal(expected, Values(items)[0]);
         }
 
@@ -111,13 +112,14 @@ namespace ModbusTool.Tests
         {
             Run("06", "30", "1", edit: items => items[0].Value = "-1234");
             Run("16", "40", "2", dataType: EDataType.Integer, edit: items => items[0].Value = 123456789);
-            Run("06", "50", "1", 32, EDataType.Float, 2143, items => items[0].Value = 2.5f);
-            Run("16", "60", "2", 32, EDataType.Double, 2143, items => items[0].Value = 1.5);
+            Run("06", "50", "1", 32, EDataType.Float, items => items[0].Value = 2.5f);
+            Run("16", "60", "2", 32, EDataType.Double, items => items[0].Value = 1.5);
 
             Assert.Equal(new object[] { (short)-1234 }, Values(Run("03", "30", "1")));
             Assert.Equal(new object[] { (short)(123456789 >> 16), unchecked((short)(123456789 & 0xFFFF)) }, Values(Run("03", "40", "2")));
-            Assert.Equal(new object[] { 2.5f }, Values(Run("03", "50", "1", 32, EDataType.Float, 2143)));
-            Assert.Equal(new object[] { 1.5 }, Values(Run("03", "60", "2", 32, EDataType.Double, 2143)));
+            // A 32-bit write lands in the order that a 16-bit read shows.
+            Assert.Equal(new object[] { 2.5f }, Values(Run("03", "50", "2", 16, EDataType.Float)));
+            Assert.Equal(new object[] { 1.5 }, Values(Run("03", "60", "4", 16, EDataType.Double)));
         }
 
         [Fact]
