@@ -126,8 +126,8 @@ namespace ModbusTool.Communication
                     return;
 
                 Commport = parts[0].Split(':')[0];
-                BaudRate = Convert.ToInt32(parts[0].Split(':')[1]);
-                if (int.TryParse(parts[0].Split(':')[1], out var baudRate2)) BaudRate = baudRate2;
+                BaudRate = 0;
+                if (int.TryParse(parts[0].Split(':').ElementAtOrDefault(1), out var baudRate2)) BaudRate = baudRate2;
                 Parity = null;
                 StopBit = null;
                 ByteSize = 0;

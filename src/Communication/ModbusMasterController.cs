@@ -43,7 +43,7 @@ namespace ModbusTool.Communication
         /// <summary>
         /// Cancellation token source for stopping the master connection
         /// </summary>
-        private readonly CancellationTokenSource mCancellationTokenSource;
+        private CancellationTokenSource mCancellationTokenSource;
 
         /// <summary>
         /// Modbus master instance
@@ -227,9 +227,11 @@ namespace ModbusTool.Communication
                     // No retries, so each failed request surfaces once as an exception in
                     // HandleBlockCommunication and is counted once in ErrCount.
                     mMaster.Transport.Retries = 0;
-                    // Started on every connect with the shared token; the runner loops until that
-                    // source is cancelled.
-                    Task.Factory.StartNew(ModbusRunner, mCancellationTokenSource.Token);
+                    // Started on every connect with a new token source, as a lost connection
+                    // cancelled the last one; the runner loops until its own source is cancelled.
+                    mCancellationTokenSource = new CancellationTokenSource();
+                    var token = mCancellationTokenSource.Token;
+                    Task.Factory.StartNew(() => ModbusRunner(token), token);
                 };
                 mTcpConnection.Disconnected += (sender, args) =>
                 {
@@ -310,8 +312,11 @@ namespace ModbusTool.Communication
                     {
                         mCommPort.Open();
                         // The runner starts before Connected is raised, so the first blocks can be
-                        // sent while Connected handlers are still running.
-                        Task.Factory.StartNew(ModbusRunner, mCancellationTokenSource.Token);
+                        // sent while Connected handlers are still running. A new token source
+                        // replaces the one a Stop cancelled.
+                        mCancellationTokenSource = new CancellationTokenSource();
+                        var token = mCancellationTokenSource.Token;
+                        Task.Factory.StartNew(() => ModbusRunner(token), token);
                         if (Connected != null)
                         {
                             Connected.Invoke(this, EventArgs.Empty);
@@ -361,8 +366,7 @@ namespace ModbusTool.Communication
             // Stop ModbusRunner
             if (mCancellationTokenSource != null)
             {
-                // Cancel is permanent for this source, and every runner this instance starts
-                // shares its token.
+                // Cancel is permanent for this source; the next start makes a new one.
                 mCancellationTokenSource.Cancel();
             }
         }
@@ -380,12 +384,13 @@ namespace ModbusTool.Communication
         /// <summary>
         /// Run all blocks in loop
         /// </summary>
-        private void ModbusRunner()
+        /// <param name="token">Token of the source that stops this runner</param>
+        private void ModbusRunner(CancellationToken token)
         {
             Log.WriteDebug("ModbusRunner started");
             // Blocks run one after another in configuration order, so one slow or timed-out block
             // delays all the blocks after it.
-            while (!mCancellationTokenSource.IsCancellationRequested)
+            while (!token.IsCancellationRequested)
             {
                 // Execute all modbus command blocks
                 foreach (var block in mConfiguration.CommBlocks)
@@ -394,7 +399,7 @@ namespace ModbusTool.Communication
                 }
 
                 // Wait
-                if (!mCancellationTokenSource.IsCancellationRequested)
+                if (!token.IsCancellationRequested)
                 {
                     // The pause between cycles uses the PollRate of the first block for the whole
                     // cycle. CommBlocks must not be empty, or First() throws and the runner ends.
@@ -505,8 +510,9 @@ namespace ModbusTool.Communication
                         // Update buffer
                         UpdateRegisters(ref mRegisters, readData, ushort.Parse(block.StartAddress), block.RegisterSize);
 
-                        // Set to datablock
-                        mDataItems.SetData(ushort.Parse(block.StartAddress), mRegisters, block.RegisterSize);
+                        // Set to datablock. mRegisters holds each byte at its own byte address, so it
+                        // starts at address 0.
+                        mDataItems.SetData(0, mRegisters, block.RegisterSize);
                         break;
                     case "4":
                     case "04":
@@ -541,8 +547,9 @@ namespace ModbusTool.Communication
                         // Update buffer
                         UpdateRegisters(ref mRegisters, readData, ushort.Parse(block.StartAddress), block.RegisterSize);
 
-                        // Set to datablock
-                        mDataItems.SetData(ushort.Parse(block.StartAddress), mRegisters, block.RegisterSize);
+                        // Set to datablock. mRegisters holds each byte at its own byte address, so it
+                        // starts at address 0.
+                        mDataItems.SetData(0, mRegisters, block.RegisterSize);
                         break;
                     case "6":
                     case "06":
@@ -737,22 +744,22 @@ namespace ModbusTool.Communication
         private static void UpdateRegisters(ref byte[] registers, byte[] data, ushort dataOffset, byte registerSize)
         {
             // Check if array must be extended
-            if (data.Length + (dataOffset * registerSize / 16) >= registers.Length)
+            if (data.Length + (dataOffset * registerSize / 8) >= registers.Length)
             {
-                // The start position is dataOffset * registerSize / 16. Offset 4 gives 4 for
-                // 16-bit blocks and 8 for 32-bit blocks. With offset 8, 32-bit registers and 8
-                // received bytes, the buffer grows to 24. The >= test also resizes when the length
-                // already fits exactly, which keeps the size. The buffer only grows, and earlier
-                // bytes are kept.
-                Array.Resize<byte>(ref registers, data.Length + (dataOffset * registerSize / 16));
+                // The start position is dataOffset * registerSize / 8, the byte address of the
+                // first register. Offset 4 gives 8 for 16-bit blocks and 16 for 32-bit blocks. With
+                // offset 8, 32-bit registers and 8 received bytes, the buffer grows to 40. The >=
+                // test also resizes when the length already fits exactly, which keeps the size. The
+                // buffer only grows, and earlier bytes are kept.
+                Array.Resize<byte>(ref registers, data.Length + (dataOffset * registerSize / 8));
             }
 
             // Copy data
-            for (var index = dataOffset * registerSize / 16; index < (data.Length + (dataOffset * registerSize / 16)); index++)
+            for (var index = dataOffset * registerSize / 8; index < (data.Length + (dataOffset * registerSize / 8)); index++)
             {
                 // Only the received range is overwritten; bytes written by other blocks stay as
                 // they were.
-                registers[index] = data[index - (dataOffset * registerSize / 16)];
+                registers[index] = data[index - (dataOffset * registerSize / 8)];
             }
         }
 

@@ -37,6 +37,11 @@ namespace ModbusTool.Communication
         private bool mDisconnectRaised;
 
         /// <summary>
+        /// Counts the starts; a connect loop runs only while its own start is the latest
+        /// </summary>
+        private int mStartCount;
+
+        /// <summary>
         /// Event on a succeful connection
         /// </summary>
         public event EventHandler Connected;
@@ -77,10 +82,11 @@ namespace ModbusTool.Communication
             // Starts as already raised, so no Disconnected event fires before the first successful
             // connection.
             mDisconnectRaised = true;
+            var start = ++mStartCount;
             Task.Factory.StartNew(() =>
             {
                 bool connected = false;
-                while (mStarted)
+                while (mStarted && start == mStartCount)
                 {
                     // Start a connect attempt when not connected
                     if (!connected || mTcpClient == null || mTcpClient.Client == null || !mTcpClient.Connected)
@@ -117,22 +123,24 @@ namespace ModbusTool.Communication
             try
             {
                 Log.WriteDebug("Try to connect: " + mAddress);
-                mTcpClient = new TcpClient();
-                var result = mTcpClient.BeginConnect(mAddress, mPort, OnConnect, null);
+                // The client of the lost connection is closed before a new one takes its place.
+                mTcpClient?.Close();
+                var client = mTcpClient = new TcpClient();
+                var result = client.BeginConnect(mAddress, mPort, OnConnect, null);
                 // Waits up to timeOut + 100 ms for the connect to complete, then checks Connected
                 // for up to timeOut more. A timeout of 500 gives at most about 1.1 s.
                 result.AsyncWaitHandle.WaitOne(timeOut + 100, true);
                 var st = Stopwatch.StartNew();
-                while (!mTcpClient.Connected && st.ElapsedMilliseconds < timeOut)
+                while (!client.Connected && st.ElapsedMilliseconds < timeOut)
                 {
                     Thread.Sleep(100);
                 }
 
-                if (!result.IsCompleted || !mTcpClient.Connected)
+                if (!result.IsCompleted || !client.Connected)
                 {
                     // A failed attempt closes its own client, and the next attempt creates a new
                     // one.
-                    mTcpClient.Close();
+                    client.Close();
                     return false;
                 }
                 return true;
@@ -183,8 +191,9 @@ namespace ModbusTool.Communication
             }
 
             mStarted = false;
-            // Disconnected is raised only when a client is connected at this moment. The connect
-            // loop ends on its next pass.
+            // Disconnected is raised only when a client is connected at this moment. A client
+            // still connecting is closed too, so it cannot connect after Stop. The connect loop
+            // ends on its next pass.
             if (mTcpClient != null && mTcpClient.Connected)
             {
                 mTcpClient.Close();
@@ -192,6 +201,10 @@ namespace ModbusTool.Communication
                 {
                     Disconnected(this, EventArgs.Empty);
                 }
+            }
+            else
+            {
+                mTcpClient?.Close();
             }
         }
     }

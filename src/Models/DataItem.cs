@@ -182,10 +182,9 @@ namespace ModbusTool.Models
 
 		public void SetData(ushort startAddress, byte[] data, byte registerSize)
 		{
-			// Rescales the start by registerSize / 16 before comparing with ByteAddress. For
-			// example, start 10 with 8-bit registers gives 5, and integer division turns start 3
-			// into 1.
-			startAddress = (ushort)((startAddress * registerSize) / 16);
+			// Rescales the start to the byte address of the block's first byte, as Populate counts
+			// ByteAddress. For example, start 10 with 16-bit registers gives byte 20.
+			startAddress = (ushort)((startAddress * registerSize) / 8);
 			
 			// Only items whose byte falls inside data are updated; items before the block return
 			// unchanged.

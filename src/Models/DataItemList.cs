@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.IO;
 
 namespace ModbusTool.Models
 {
@@ -58,7 +59,7 @@ namespace ModbusTool.Models
 					{
 						byte[] bytes = dataItem.GetData();
 
-						if (bytes != null && (Convert.ToInt32(dataItem.Address) - startAddress >= 0) && ((Convert.ToInt32(dataItem.Address) - startAddress) <= dataOut.Length - bytes.Length))
+						if (bytes != null && (Convert.ToInt32(dataItem.Address) - startAddress >= 0) && ((Convert.ToInt32(dataItem.Address) - startAddress) * multipler <= dataOut.Length - bytes.Length))
 						{
 							// For example, address 12, start 10 and 16-bit registers write at byte
 							// 4. A null Address converts to 0.
@@ -69,7 +70,10 @@ namespace ModbusTool.Models
 			}
 			catch (Exception ex)
 			{
+				// A value that does not convert fails the whole write, rather than sending zeros
+				// in its place.
 				Debug.WriteLine(ex.Message);
+				throw new IOException(ex.Message, ex);
 			}
 
 			return dataOut;

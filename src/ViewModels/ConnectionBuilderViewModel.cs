@@ -31,9 +31,8 @@ namespace ModbusTool.ViewModels
             get { return mConnectionString; }
             set 
             {
-                // This guard and the equality checks in the other setters end the loop where
-                // BuildSettings sets ConnectionString, which sets the Selected properties, which
-                // call BuildSettings again.
+                // This guard ends the setter when BuildSettings, called from the other setters,
+                // sets the string that is already held.
                 if (value == mConnectionString)
                     return;
 
@@ -47,15 +46,16 @@ namespace ModbusTool.ViewModels
                 // update all ui items
                 Connection.ApplyConnectionString(value);
 
-                // update ui elements.
-                SelectedConnectionType = Connection.ConnectionType;
-                SelectedParity = Connection.Parity;
-                SelectedBaudRate = Connection.BaudRate;
-                SelectedByteSize = Connection.ByteSize;
-                SelectedCommport = Connection.Commport;
-                SelectedStopBit = Connection.StopBit;
-                TcpHostAddress = Connection.TcpHostAddress;
-                TcpPort = Connection.TcpPort;
+                // update ui elements. Connection already holds the parsed values, so the setters
+                // would see no change; the changes are raised here.
+                OnPropertyChanged("SelectedConnectionType");
+                OnPropertyChanged("SelectedParity");
+                OnPropertyChanged("SelectedBaudRate");
+                OnPropertyChanged("SelectedByteSize");
+                OnPropertyChanged("SelectedCommport");
+                OnPropertyChanged("SelectedStopBit");
+                OnPropertyChanged("TcpHostAddress");
+                OnPropertyChanged("TcpPort");
                 SettingsValid = Connection.ValidConfig;
             }
         }

@@ -141,7 +141,7 @@ namespace ModbusTool.ViewModels
 				if (value == mDeviceAddress) return;
 				// Bounds are inclusive. Non-numeric or out-of-range text is dropped: the previous
 				// address is kept and no change is raised.
-				if (!IsValueInRange(value, 0, 125)) return;
+				if (!IsValueInRange(value, 0, 247)) return;
 
 				mDeviceAddress = value;
 				OnPropertyChanged();
@@ -198,6 +198,8 @@ namespace ModbusTool.ViewModels
 				if (mCommBlockConfiguration == null) return;
 
 				mCommBlockConfiguration.RegisterSize = SelectedRegSize;
+				// A count the smaller size does not allow is cut to its upper bound.
+				if (Convert.ToInt16(mRegisterLength) > 2000 / SelectedRegSize) RegisterLength = (2000 / SelectedRegSize).ToString();
 				// The derived length depends on register size, so it is recomputed here too.
 				mCommBlockConfiguration.Length = ModbusMasterController.CalculateBlockLength(Convert.ToInt16(mRegisterLength),SelectedRegSize, SelectedModbusFunction.Function).ToString();
 				DataItems.Populate(StartAddress,RegisterLength,SelectedDataType, SelectedRegSize, ConnectionBuilder.SelectedByteOrder);
@@ -472,9 +474,10 @@ namespace ModbusTool.ViewModels
 			ConnectionState = EConnectionState.Idle;
 
 			// The function is set before the register length because that setter reads
-			// SelectedModbusFunction to compute the block length. It is null if the saved code is
-			// not offered for the current connection type.
-			SelectedModbusFunction = ModbusFunctions.FirstOrDefault(f => f.Function == settings.SelectedModbusFunctionCode);
+			// SelectedModbusFunction to compute the block length. Function code 3 stands in if the
+			// saved code is not offered for the current connection type.
+			SelectedModbusFunction = ModbusFunctions.FirstOrDefault(f => f.Function == settings.SelectedModbusFunctionCode)
+				?? ModbusFunctions.FirstOrDefault(f => f.Function == 3);
 			RegisterLength = settings.SelectedRegisterLength;
 			SelectedRegSize = settings.SelectedRegSize;
 			PollRate = settings.SelectedPollRate;

@@ -33,6 +33,12 @@ namespace ModbusTool.Tests
                     Assert.Equal(values[t], read.Value);
                 }
             }
+
+            // A block's bytes start at the byte address of its start register, as Populate counts.
+            var list = new DataItemList();
+            list.Populate("10", "2", EDataType.Short, 16, 4321);
+            list.SetData(10, new byte[] { 0, 7, 0, 9 }, 16);
+            Assert.Equal(new object[] { (short)7, (short)9 }, list.Where(i => i.IsNativeValue).Select(i => i.Value));
         }
     }
 
@@ -74,6 +80,13 @@ namespace ModbusTool.Tests
                     loaded.SelectedRegSize, loaded.SelectedDataType, loaded.PollRate, loaded.ViewNativeOnly, loaded.ShowAllOrderValues));
             Assert.Equal(6 * 4, loaded.DataItems.Count);
 
+            // A saved function that the saved connection does not offer falls back to 03.
+            loaded.ConnectionBuilder.ConnectionString = "COM1:9600,n,8,1";
+            loaded.SelectedModbusFunction = loaded.ModbusFunctions.Single(f => f.Function == 8);
+            loaded.ConnectionBuilder.ConnectionString = "TCPIP:127.0.0.1:1502";
+            loaded.Dispose();
+            Assert.Equal(3, new ModbusMasterViewModel().SelectedModbusFunction.Function);
+
             File.WriteAllText(SettingsCollection.SettingsFile, "<ModbusToolSettings><broken");
             var defaults = new ModbusMasterViewModel();
             Assert.Equal("TCPIP:127.0.0.1:502", defaults.ConnectionBuilder.ConnectionString);
@@ -101,6 +114,19 @@ namespace ModbusTool.Tests
             Assert.Equal(((byte)16, EDataType.Short, true, true, true),
                 (vm.SelectedRegSize, vm.SelectedDataType, vm.RegisterMode, vm.CanViewNative, vm.CanShowAllOrderValues));
 
+            // A count that the coils allow is cut to what the registers allow.
+            vm.SelectedModbusFunction = vm.ModbusFunctions.Single(f => f.Function == 1);
+            vm.RegisterLength = "200";
+            vm.SelectedModbusFunction = vm.ModbusFunctions.Single(f => f.Function == 3);
+            Assert.Equal(("125", 125 * 2), (vm.RegisterLength, vm.DataItems.Count));
+            vm.SelectedRegSize = 32;
+            Assert.Equal("62", vm.RegisterLength);
+
+            vm.DeviceAddress = "247";
+            Assert.Equal("247", vm.DeviceAddress);
+            vm.DeviceAddress = "248";
+            Assert.Equal("247", vm.DeviceAddress);
+
             Assert.DoesNotContain(vm.ModbusFunctions, f => f.Function == 8);
             vm.ConnectionBuilder.ConnectionString = "COM1:9600,n,8,1";
             Assert.Contains(vm.ModbusFunctions, f => f.Function == 8);
@@ -124,12 +150,22 @@ namespace ModbusTool.Tests
             Assert.False(tcp.SettingsValid);
 
             var serial = Builder("TCPIP:127.0.0.1:502");
+            var changed = new List<string?>();
+            serial.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
             serial.ConnectionString = "COM3:19200,e,7,2";
+            Assert.Superset(new HashSet<string?> { "SelectedConnectionType", "SelectedCommport", "SelectedBaudRate", "SelectedParity", "SelectedByteSize", "SelectedStopBit" },
+                changed.ToHashSet());
             Assert.Equal((EConnectionType.Serial, "COM3", 19200, (System.IO.Ports.Parity?)System.IO.Ports.Parity.Even, 7, (System.IO.Ports.StopBits?)System.IO.Ports.StopBits.Two, true),
                 (serial.SelectedConnectionType, serial.SelectedCommport, serial.SelectedBaudRate, serial.SelectedParity, serial.SelectedByteSize, serial.SelectedStopBit, serial.SettingsValid));
             serial.SelectedBaudRate = 9600;
             serial.SelectedParity = System.IO.Ports.Parity.None;
             Assert.Equal("COM3:9600,n,7,2", serial.ConnectionString);
+
+            // A serial string without a usable baud rate is taken as not valid.
+            serial.ConnectionString = "COM4,n,8,1";
+            Assert.Equal(("COM4", 0, false), (serial.SelectedCommport, serial.SelectedBaudRate, serial.SettingsValid));
+            serial.ConnectionString = "COM4:fast,n,8,1";
+            Assert.Equal((0, false), (serial.SelectedBaudRate, serial.SettingsValid));
         }
 
         [Fact]

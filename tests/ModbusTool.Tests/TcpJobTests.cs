@@ -99,6 +99,18 @@ namespace ModbusTool.Tests
         }
 
         [Fact]
+        public void TwoAdjacentBlocksKeepTheirOwnRegisters()
+        {
+            var (manager, items) = StandIn.Master(mDevice.Connection, "03", "2", "8");
+            manager.Configuration.CommBlocks[0].Length = "4";
+            manager.Configuration.CommBlocks.Add(new CommBlockConfiguration { Function = "03", StartAddress = "6", Length = "4", PollRate = 100 });
+            manager.Start();
+            StandIn.WaitFor(() => manager.RxCount >= 4 || manager.ErrCount > 0);
+            manager.Stop();
+            Assert.Equal(Enumerable.Range(1002, 8).Select(v => (object)(short)v), Values(items));
+        }
+
+        [Fact]
         public void WriteCoils()
         {
             Run("05", "1", "1", 8, EDataType.Bit, edit: items => items[0].Value = "True");
@@ -120,6 +132,17 @@ namespace ModbusTool.Tests
             // A 32-bit write lands in the order that a 16-bit read shows.
             Assert.Equal(new object[] { 2.5f }, Values(Run("03", "50", "2", 16, EDataType.Float)));
             Assert.Equal(new object[] { 1.5 }, Values(Run("03", "60", "4", 16, EDataType.Double)));
+
+            // A value that does not convert is an error, and nothing is written.
+            var (manager, items) = StandIn.Master(mDevice.Connection, "16", "70", "2");
+            items[0].Value = "7";
+            items[2].Value = "abc";
+            manager.Start();
+            StandIn.WaitFor(() => manager.TxCount >= 2);
+            manager.Stop();
+            Assert.StartsWith("Block with function 16 gives an IOException: ", manager.LastErrorMessage);
+            Assert.Equal(0, manager.RxCount);
+            Assert.Equal(new object[] { (short)1070, (short)1071 }, Values(Run("03", "70", "2")));
         }
 
         [Fact]
@@ -132,6 +155,46 @@ namespace ModbusTool.Tests
             manager.Poll();
             StandIn.WaitFor(() => manager.RxCount == 2, 2000);
             manager.Stop();
+        }
+
+        [Fact]
+        public void PollingResumesWhenTheDeviceComesBack()
+        {
+            var port = StandIn.FreePort();
+            var (manager, _) = StandIn.Master($"TCPIP:127.0.0.1:{port}", "03", "0", "1");
+            using (StandIn.Device("tcp", port.ToString()))
+            {
+                manager.Start();
+                StandIn.WaitFor(() => manager.RxCount >= 1);
+            }
+            StandIn.WaitFor(() => manager.ConnectionState == EConnectionState.Disconnected);
+            var received = manager.RxCount;
+            using (StandIn.Device("tcp", port.ToString()))
+            {
+                StandIn.WaitFor(() => manager.RxCount > received);
+                manager.Stop();
+            }
+        }
+
+        [Fact]
+        public void StartRightAfterStopRunsOneConnectLoop()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var connection = new TcpConnection();
+            var connected = 0;
+            connection.Connected += (_, _) => Interlocked.Increment(ref connected);
+            connection.Start(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            StandIn.WaitFor(() => connected == 1);
+            connection.Stop();
+            connection.Start(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            Thread.Sleep(1000);
+            var accepted = 0;
+            while (listener.Pending()) { listener.AcceptTcpClient(); accepted++; }
+            connection.Stop();
+            listener.Stop();
+            // The first connection and one more after the restart.
+            Assert.Equal((2, 2), (connected, accepted));
         }
 
         [Fact]
