@@ -518,8 +518,10 @@ namespace ModbusTool.ViewModels
 			ErrCount = 0;
 			LastErrorMessage = string.Empty;
 
-			// A fresh manager is made on each connect. The handlers copy its counters rather than
-			// counting here, so the shown numbers always equal the manager's.
+			// A fresh manager is made on each connect, after the last one is stopped: a TCP link
+			// that dropped on its own goes on reconnecting. The handlers copy its counters rather
+			// than counting here, so the shown numbers always equal the manager's.
+			mCommManager?.Stop();
 			mCommManager = new CommManager(mConfiguration, DataItems);
 			mCommManager.TxSend += (sender, args) => TxCount = mCommManager.TxCount;
 			mCommManager.RxReceived += (e, f) =>

@@ -188,6 +188,7 @@ namespace ModbusTool.Tests
             StandIn.WaitFor(() => connected == 1);
             connection.Stop();
             connection.Start(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            StandIn.WaitFor(() => connected == 2);
             Thread.Sleep(1000);
             var accepted = 0;
             while (listener.Pending()) { listener.AcceptTcpClient(); accepted++; }
