@@ -284,7 +284,7 @@ namespace ModbusTool.Communication
                 // return, like an invalid port name or baud rate.
                 return new SerialPort(connection.Commport, connection.BaudRate, connection.Parity.Value, connection.ByteSize, connection.StopBit.Value);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return null;
             }
@@ -323,7 +323,7 @@ namespace ModbusTool.Communication
                         }
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     // A failed Open and a null mCommPort from GetCommPort both end here as a
                     // Disconnected event. ErrCount is not changed.
@@ -601,12 +601,12 @@ namespace ModbusTool.Communication
                         TxCount++;
                         // As with function 06, exactly one coil is accepted. Other counts throw
                         // IOException and are counted as an error.
-                        var writeCoildData = mDataItems.GetCoilData(ushort.Parse(block.StartAddress), ushort.Parse(block.Length));
-                        if (writeCoildData.Length != 1)
+                        var writeCoilData = mDataItems.GetCoilData(ushort.Parse(block.StartAddress), ushort.Parse(block.Length));
+                        if (writeCoilData.Length != 1)
                         {
                             throw new IOException("Invalid data length for single register write");
                         }
-                        mMaster.WriteSingleCoil(byte.Parse(block.DeviceAddress), ushort.Parse(block.StartAddress), writeCoildData[0]);
+                        mMaster.WriteSingleCoil(byte.Parse(block.DeviceAddress), ushort.Parse(block.StartAddress), writeCoilData[0]);
                         RxCount++;
                         Log.WriteDebug($"Rx DeviceAddr: {block.DeviceAddress} FC: {block.Function} Start: {block.StartAddress}");
                         if (RxReceived != null)
@@ -630,9 +630,9 @@ namespace ModbusTool.Communication
                         // Diagnostics are only sent through a serial master. On TCP nothing goes
                         // out, yet the counters and events below still report a sent and a
                         // received block.
-                        if (mMaster is IModbusSerialMaster)
+                        if (mMaster is IModbusSerialMaster serialMaster)
                         {
-                            ((IModbusSerialMaster)mMaster).ReturnQueryData(byte.Parse(block.DeviceAddress), ConvertToShortArray(queryData).First());
+                            serialMaster.ReturnQueryData(byte.Parse(block.DeviceAddress), ConvertToShortArray(queryData).First());
                         }
 
                         RxCount++;
@@ -686,7 +686,7 @@ namespace ModbusTool.Communication
                         break;
                 }
             }
-            catch (TimeoutException te)
+            catch (TimeoutException)
             {
                 // Each catch records the message, logs it, counts one error and raises
                 // ErrorOccurred. LastErrorMessage is overwritten by each failure and is not
@@ -720,7 +720,7 @@ namespace ModbusTool.Communication
                     ErrorOccurred(this, EventArgs.Empty);
                 }
             }
-            catch (InvalidOperationException iop)
+            catch (InvalidOperationException)
             {
                 // Reported as a missing connection, although this catch takes any
                 // InvalidOperationException raised inside the block.
@@ -799,11 +799,11 @@ namespace ModbusTool.Communication
             // registers alike; registerSize does not affect the result.
             if (ModbusFunction.IsFunctionCoil(modbusFunction))
             {
-                return Convert.ToInt16(length);
+                return length;
             }
             else
             {
-                return Convert.ToInt16(length);
+                return length;
             }
         }
 
@@ -857,8 +857,7 @@ namespace ModbusTool.Communication
             var array = new ushort[data.Length / 2];
             for (var index = 0; index < data.Length; index += 2)
             {
-                var v = (ushort)((data[index] << 8) | data[index + 1]);
-                array[index / 2] = v;
+                array[index / 2] = (ushort)((data[index] << 8) | data[index + 1]);
             }
             return array;
         }
