@@ -24,7 +24,7 @@ namespace ModbusTool.Communication
             AddRange(new List<int> {5, 6, 7, 8});
         }
 
-        public static bool ValidRate(int byteSize)
+        public static bool ValidSize(int byteSize)
         {
             return new ByteSizes().Contains(byteSize);
         }

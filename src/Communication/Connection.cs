@@ -112,7 +112,7 @@ namespace ModbusTool.Communication
                 if (parts.Length == 3)
                 {
                     TcpHostAddress = parts[1];
-                    if (ushort.TryParse(parts[2], out var tcpPort2)) TcpPort = tcpPort2;
+                    if (ushort.TryParse(parts[2], out var tcpPort)) TcpPort = tcpPort;
                 }
             }
             else
@@ -127,7 +127,7 @@ namespace ModbusTool.Communication
 
                 Commport = parts[0].Split(':')[0];
                 BaudRate = 0;
-                if (int.TryParse(parts[0].Split(':').ElementAtOrDefault(1), out var baudRate2)) BaudRate = baudRate2;
+                if (int.TryParse(parts[0].Split(':').ElementAtOrDefault(1), out var baudRate)) BaudRate = baudRate;
                 Parity = null;
                 StopBit = null;
                 ByteSize = 0;
@@ -178,7 +178,7 @@ namespace ModbusTool.Communication
             if (ConnectionType == EConnectionType.Tcp)
             {
                 result &= TcpPort > 0;
-                result &= IPAddress.TryParse(TcpHostAddress, out IPAddress ip);
+                result &= IPAddress.TryParse(TcpHostAddress, out _);
             }
             else
             {
@@ -186,7 +186,7 @@ namespace ModbusTool.Communication
                 result &= (parts.Length == 4);
                 result &= !string.IsNullOrEmpty(Commport);
                 result &= BaudRates.ValidRate(BaudRate);
-                result &= ByteSizes.ValidRate(ByteSize);
+                result &= ByteSizes.ValidSize(ByteSize);
                 result &= StopBit != null;
                 result &= Parity != null;
             }
