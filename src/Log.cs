@@ -28,31 +28,31 @@ namespace ModbusTool
             var config = new LoggingConfiguration();
 
             // Debug Target
-            var target1 = new DebuggerTarget();
-            config.AddTarget("debug", target1);
+            var debugTarget = new DebuggerTarget();
+            config.AddTarget("debug", debugTarget);
 
             // File Target
-            var target2 = new FileTarget();
-            config.AddTarget("file", target2);
+            var fileTarget = new FileTarget();
+            config.AddTarget("file", fileTarget);
 
             // Set the layout style of timestamp in message
-            target1.Layout = "${date:format=HH\\:mm\\:ss.fff} ${message}";
+            debugTarget.Layout = "${date:format=HH\\:mm\\:ss.fff} ${message}";
 
             // Log file should be located in same directory as the application file (notice ${basedir})
-            target2.FileName = "${basedir}/file.txt";
+            fileTarget.FileName = "${basedir}/file.txt";
 
             // Set the layout style of timestamp in message
-            target2.Layout = target1.Layout;
+            fileTarget.Layout = debugTarget.Layout;
 
             // Debug rule
-            var rule1 = new LoggingRule("*", LogLevel.Debug, target1);
+            var debugRule = new LoggingRule("*", LogLevel.Debug, debugTarget);
             // Both rules take Debug and above from every logger name, so each message goes to the
             // debugger output and to file.txt beside the executable.
-            config.LoggingRules.Add(rule1);
+            config.LoggingRules.Add(debugRule);
 
             // File rule
-            var rule2 = new LoggingRule("*", LogLevel.Debug, target2);
-            config.LoggingRules.Add(rule2);
+            var fileRule = new LoggingRule("*", LogLevel.Debug, fileTarget);
+            config.LoggingRules.Add(fileRule);
 
             // Apply the configuration that was just set up
             LogManager.Configuration = config;

@@ -97,14 +97,9 @@ namespace ModbusTool.Models
 			set {
 				// Equals compares boxed numbers by value, so setting the same reading again raises
 				// no PropertyChanged, where == on object would compare references.
-				if (Equals(value, mValue))
-				{
-				}
-				else
-				{
-					mValue = value;
-					OnPropertyChanged();
-				}
+				if (Equals(value, mValue)) return;
+				mValue = value;
+				OnPropertyChanged();
 			}
 		}
 		public object Value1234
@@ -214,9 +209,9 @@ namespace ModbusTool.Models
 				{
 					case EDataType.Float:
 						Value1234 = BitConverter.ToSingle(mRawdata.ToArray(), 0);                                                           // 1 2 3 4
-						Value4321 = BitConverter.ToSingle(mRawdata.ToArray().ByteOrder4321().ToArray(), 0);                                 // 4 3 2 1
-						Value3412 = BitConverter.ToSingle(mRawdata.ToArray().ByteOrder3412().ToArray(), 0);                                 // 3 4 1 2
-						Value2143 = BitConverter.ToSingle(mRawdata.ToArray().ByteOrder2143().ToArray(), 0);                                 // 2 1 4 3
+						Value4321 = BitConverter.ToSingle(mRawdata.ToArray().ByteOrder4321(), 0);                                           // 4 3 2 1
+						Value3412 = BitConverter.ToSingle(mRawdata.ToArray().ByteOrder3412(), 0);                                           // 3 4 1 2
+						Value2143 = BitConverter.ToSingle(mRawdata.ToArray().ByteOrder2143(), 0);                                           // 2 1 4 3
 						break;
 					case EDataType.Short:
 						// A two-byte value has only one swap, so 3412 equals 1234 and 2143 equals
@@ -230,17 +225,17 @@ namespace ModbusTool.Models
 					{
 						Value1234 = BitConverter.ToDouble(mRawdata.ToArray(), 0);                                                           // 1 2 3 4 5 6 7 8
 						Value4321 = BitConverter.ToDouble(mRawdata.ToArray().Reverse().ToArray(), 0);                                       // 8 7 6 5 4 3 2 1
-						Value3412 = BitConverter.ToDouble(mRawdata.ToArray().ByteOrder2143().ToArray()
-							.ByteOrder2143(4).ToArray().Reverse().ToArray(), 0);
-						Value2143 = BitConverter.ToDouble(mRawdata.ToArray().ByteOrder2143().ToArray()
-							.ByteOrder2143(4).ToArray(), 0);                                                                                // 2 1 4 3 6 5 8 7
+						Value3412 = BitConverter.ToDouble(mRawdata.ToArray().ByteOrder2143()
+							.ByteOrder2143(4).Reverse().ToArray(), 0);
+						Value2143 = BitConverter.ToDouble(mRawdata.ToArray().ByteOrder2143()
+							.ByteOrder2143(4), 0);                                                                                          // 2 1 4 3 6 5 8 7
 						break;
 					}
 					case EDataType.Integer:
 						Value1234 = BitConverter.ToInt32(mRawdata.ToArray(), 0);                                                            // 1 2 3 4
-						Value4321 = BitConverter.ToInt32(mRawdata.ToArray().ByteOrder4321().ToArray(), 0);                                  // 4 3 2 1
-						Value3412 = BitConverter.ToInt32(mRawdata.ToArray().ByteOrder3412().ToArray(), 0);                                  // 3 4 1 2
-						Value2143 = BitConverter.ToInt32(mRawdata.ToArray().ByteOrder2143().ToArray(), 0);                                  // 2 1 4 3
+						Value4321 = BitConverter.ToInt32(mRawdata.ToArray().ByteOrder4321(), 0);                                            // 4 3 2 1
+						Value3412 = BitConverter.ToInt32(mRawdata.ToArray().ByteOrder3412(), 0);                                            // 3 4 1 2
+						Value2143 = BitConverter.ToInt32(mRawdata.ToArray().ByteOrder2143(), 0);                                            // 2 1 4 3
 						break;
 				}
 
@@ -363,9 +358,9 @@ namespace ModbusTool.Models
 		{
 			// For example, 0xA5 gives "1010 0101": the high nibble, a space, then the low nibble,
 			// each padded to four digits.
-			string nibbleIn = Convert.ToString(byteIn >> 4, 2).PadLeft(4, '0');
-			string nibbleOut = Convert.ToString(byteIn & 0xf, 2).PadLeft(4, '0');
-			return nibbleIn + " " + nibbleOut;
+			string highNibble = Convert.ToString(byteIn >> 4, 2).PadLeft(4, '0');
+			string lowNibble = Convert.ToString(byteIn & 0xf, 2).PadLeft(4, '0');
+			return highNibble + " " + lowNibble;
 		}
 
 		public override string ToString()

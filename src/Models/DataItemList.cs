@@ -46,9 +46,9 @@ namespace ModbusTool.Models
 		{
 			// Bytes per register. With 16-bit registers and length 10 the buffer is 20 bytes, and
 			// bytes no item fills stay zero.
-			int multipler = registerSize / 8;
+			int bytesPerRegister = registerSize / 8;
 
-			byte[] dataOut = new byte[length * multipler];
+			byte[] dataOut = new byte[length * bytesPerRegister];
 
 			try
 			{
@@ -59,11 +59,11 @@ namespace ModbusTool.Models
 					{
 						byte[] bytes = dataItem.GetData();
 
-						if (bytes != null && (Convert.ToInt32(dataItem.Address) - startAddress >= 0) && ((Convert.ToInt32(dataItem.Address) - startAddress) * multipler <= dataOut.Length - bytes.Length))
+						if (bytes != null && (Convert.ToInt32(dataItem.Address) - startAddress >= 0) && ((Convert.ToInt32(dataItem.Address) - startAddress) * bytesPerRegister <= dataOut.Length - bytes.Length))
 						{
 							// For example, address 12, start 10 and 16-bit registers write at byte
 							// 4. A null Address converts to 0.
-							Array.Copy(bytes, 0, dataOut, (Convert.ToInt32(dataItem.Address) * multipler) - (startAddress * multipler), bytes.Length);
+							Array.Copy(bytes, 0, dataOut, (Convert.ToInt32(dataItem.Address) * bytesPerRegister) - (startAddress * bytesPerRegister), bytes.Length);
 						}
 					}
 				}

@@ -59,49 +59,49 @@ public class ModbusToolSettings
         FileStream fileStream = null;
         try
         {
-            ModbusToolSettings o;
+            ModbusToolSettings loaded;
             lock (mLocker)
             {
                 fileStream = new FileStream(path, FileMode.Open, FileAccess.Read);
                 // The serializer returns a new object, so its values are copied into this one
                 // below.
-                o = (ModbusToolSettings) mSettingsSerializer.Deserialize(fileStream);
+                loaded = (ModbusToolSettings) mSettingsSerializer.Deserialize(fileStream);
                 fileStream.Close();
             }
 
-            ConnectionSettings         = o.ConnectionSettings;
-            SelectedDataType           = o.SelectedDataType;
-            SelectedDeviceAddress      = o.SelectedDeviceAddress;
-            SelectedStartAddress       = o.SelectedStartAddress;
-            SelectedModbusFunctionCode = o.SelectedModbusFunctionCode;
-            SelectedRegisterLength     = o.SelectedRegisterLength;
-            SelectedRegSize            = o.SelectedRegSize;
+            ConnectionSettings         = loaded.ConnectionSettings;
+            SelectedDataType           = loaded.SelectedDataType;
+            SelectedDeviceAddress      = loaded.SelectedDeviceAddress;
+            SelectedStartAddress       = loaded.SelectedStartAddress;
+            SelectedModbusFunctionCode = loaded.SelectedModbusFunctionCode;
+            SelectedRegisterLength     = loaded.SelectedRegisterLength;
+            SelectedRegSize            = loaded.SelectedRegSize;
             // A file without this element leaves 0, and Populate divides by registerSize / 8.
             if (SelectedRegSize == 0)
             {
                 SelectedRegSize = 16;
             }
-            SelectedPollRate           = o.SelectedPollRate;
-            SelectedViewNative         = o.SelectedViewNative;
-            SelectedShowAllOrderValues = o.SelectedShowAllOrderValues;
+            SelectedPollRate           = loaded.SelectedPollRate;
+            SelectedViewNative         = loaded.SelectedViewNative;
+            SelectedShowAllOrderValues = loaded.SelectedShowAllOrderValues;
 
             // Throws when the file had no ConnectionSettings, which sends Load to the defaults
             // below.
-            bool vc = ConnectionSettings.ValidConfig;
+            _ = ConnectionSettings.ValidConfig;
         }
         catch (FileNotFoundException)
         {
-            SetDefaultPrperties();
+            SetDefaultProperties();
         }
         catch (DirectoryNotFoundException)
         {
-            SetDefaultPrperties();
+            SetDefaultProperties();
         }
         catch (Exception)
         {
             // Any other failure, such as malformed XML, also replaces every setting with defaults,
             // including values already copied.
-            SetDefaultPrperties();
+            SetDefaultProperties();
 
             if (fileStream != null)
             {
@@ -110,7 +110,7 @@ public class ModbusToolSettings
         }
     }
 
-    private void SetDefaultPrperties()
+    private void SetDefaultProperties()
     {
         ConnectionSettings         = new("TCPIP:127.0.0.1:502");
         SelectedDataType           = EDataType.Short;
