@@ -19,14 +19,14 @@ namespace ModbusTool.ViewModels
         public virtual object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // Anything that is not a boxed true, including null, maps to False.
-            return value is bool && (bool)value ? True : False;
+            return value is bool boolValue && boolValue ? True : False;
         }
 
         public virtual object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // Returns true only when the value equals True. False or a value of another type gives
             // false.
-            return value is T && EqualityComparer<T>.Default.Equals((T)value, True);
+            return value is T typedValue && EqualityComparer<T>.Default.Equals(typedValue, True);
         }
     }
 }

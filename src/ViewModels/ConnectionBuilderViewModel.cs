@@ -282,7 +282,6 @@ namespace ModbusTool.ViewModels
                     return;
 
                 Connection.Mode = value;
-                Connection.Mode = value;
                 OnPropertyChanged("SelectedMode");
             }
         }

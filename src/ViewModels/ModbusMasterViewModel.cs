@@ -456,11 +456,11 @@ namespace ModbusTool.ViewModels
 
 			mRegisterSizes = new List<byte>
 			                 {
-			                     8*2, 8*4
+			                     16, 32
 			                 };
 			// This is set through the field without notification, so RegisterLength's range check
 			// never divides by zero.
-			mSelectedRegSize = 8*2;
+			mSelectedRegSize = 16;
 			
 			mDataTypes = new List<EDataType>
 			             {
@@ -524,20 +524,20 @@ namespace ModbusTool.ViewModels
 			mCommManager?.Stop();
 			mCommManager = new CommManager(mConfiguration, DataItems);
 			mCommManager.TxSend += (sender, args) => TxCount = mCommManager.TxCount;
-			mCommManager.RxReceived += (e, f) =>
+			mCommManager.RxReceived += (sender, args) =>
 			{
 				// A good response clears the last error, so the error indicator reflects only the
 				// latest exchange.
 				LastErrorMessage = string.Empty;
 				RxCount = mCommManager.RxCount;
 			};
-			mCommManager.ErrorOccurred += (e, f) =>
+			mCommManager.ErrorOccurred += (sender, args) =>
 			{
 				ErrCount = mCommManager.ErrCount;
 				LastErrorMessage = mCommManager.LastErrorMessage;
 			};
 
-			mCommManager.ConnectionStateChanged += (e, f) =>
+			mCommManager.ConnectionStateChanged += (sender, args) =>
 			{
 				ConnectionState = mCommManager.ConnectionState;
 				// When the link drops on its own, Connect is re-enabled and Disconnect disabled,

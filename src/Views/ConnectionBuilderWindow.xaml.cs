@@ -30,7 +30,7 @@ namespace ModbusTool.Views
         {
             // OK hands the edited connection string to the original through Apply. Cancel only
             // closes.
-            mOrgBuilderViewModel.Apply(((ConnectionBuilderViewModel)DataContext));
+            mOrgBuilderViewModel.Apply((ConnectionBuilderViewModel)DataContext);
             Close();
         }
 
